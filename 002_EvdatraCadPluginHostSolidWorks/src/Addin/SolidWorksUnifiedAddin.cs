@@ -1278,7 +1278,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
                 }
 
                 SolidWorksIdentity identity = EnsureEvdatraIdentity(model, settings);
-                var locks = _cadClient.ListLocksAsync(identity.ProductId, identity.VariantId).GetAwaiter().GetResult();
+                var locks = _cadClient.ListLocksAsync(identity.ProductId, identity.VariantId, null).GetAwaiter().GetResult();
                 // A lock counts as active if its status is "active", ignoring case, or if it has
                 // no release time.
                 var items = (locks?.Items ?? new List<CadLockInfo>())
@@ -4092,7 +4092,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
         private List<PluginCatalogItem> ResolveProjectsByIdentity(int productId, int? variantId)
         {
             PluginSettings settings = _service.LoadSettings();
-            CadUsageResponse usage = _cadClient.GetNodeUsageAsync(productId, variantId).GetAwaiter().GetResult();
+            CadNodeUsageResponse usage = _cadClient.GetNodeUsageAsync(productId, variantId).GetAwaiter().GetResult();
             List<CadNodeUsageItem> items = usage?.Items ?? new List<CadNodeUsageItem>();
             return items
                 .Select(item => MapNodeUsageProjectItem(settings, productId, variantId, item))

@@ -462,7 +462,9 @@ namespace Evdatra.CadPlugin.Core.Integration
         private Uri BuildUri(string relativeOrAbsoluteUrl)
         {
             Uri absolute;
-            if (Uri.TryCreate(relativeOrAbsoluteUrl, UriKind.Absolute, out absolute))
+            // Mono reads a rooted path such as "/api/cad/projects" as an absolute file URI, so
+            // only http(s) counts as absolute here.
+            if (Uri.TryCreate(relativeOrAbsoluteUrl, UriKind.Absolute, out absolute) && absolute.Scheme.StartsWith("http", StringComparison.OrdinalIgnoreCase))
             {
                 return absolute;
             }

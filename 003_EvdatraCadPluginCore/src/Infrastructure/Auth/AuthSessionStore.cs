@@ -81,7 +81,7 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Auth
                             HttpOnly = item.HttpOnly,
                             Secure = item.Secure
                         };
-                        container.Add(baseUri, cookie);
+                        container.Add(new Uri(baseUri, cookie.Path), cookie);
                     }
                     catch
                     {

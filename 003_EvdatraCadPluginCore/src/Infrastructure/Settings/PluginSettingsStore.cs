@@ -70,7 +70,7 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Settings
                 || string.Equals(manifestUrl, "/api/releases/evdatra-cad-plugin-solidworks/manifest?channel=stable", StringComparison.OrdinalIgnoreCase)
                 || manifestUrl.EndsWith("/api/releases/evdatra-cad-plugin-solidworks/manifest?channel=stable", StringComparison.OrdinalIgnoreCase))
             {
-                value.UpdateManifestUrl = "https://updates.example/releases/evdatra-cad-plugin-solidworks/stable/manifest.json";
+                value.UpdateManifestUrl = PluginSettings.DefaultUpdateManifestUrl;
             }
             else
             {

@@ -1,0 +1,69 @@
+using System;
+using System.Net;
+using System.Threading.Tasks;
+using Evdatra.CadPlugin.Core.Infrastructure.Auth;
+using Evdatra.CadPlugin.Core.Integration;
+using Evdatra.CadPlugin.Tests.Support;
+using Xunit;
+
+namespace Evdatra.CadPlugin.Tests.Integration
+{
+    [Collection(EvdatraServerCollection.Name)]
+    public class EvdatraApiClientTests
+    {
+        private readonly EvdatraServerFixture _server;
+
+        public EvdatraApiClientTests(EvdatraServerFixture server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public async Task SessionIsRefreshedRestoredAndClosed()
+        {
+            var folder = "evdatra-session-" + Guid.NewGuid().ToString("N");
+            using (var api = new EvdatraApiClient(_server.BaseUrl, new AuthSessionStore(folder)))
+            {
+                await api.LoginAsync("designer", "designer123");
+                var cad = new EvdatraCadClient(api);
+                Assert.True((bool)(await cad.EnsureBootstrapAsync()).Permissions["cadWrite"]);
+                Assert.Contains((await cad.ListProjectsAsync()).Items, p => p.ProjectCode == EvdatraServerFixture.ProjectCode);
+
+                // The expired access token is refreshed once through the cookie and the call repeated.
+                var version = api.SessionVersion;
+                await Task.Delay(TimeSpan.FromSeconds(EvdatraServerFixture.TokenLifetimeSeconds + 0.5));
+                Assert.NotEmpty((await cad.ListProjectsAsync()).Items);
+                Assert.Equal(version + 1, api.SessionVersion);
+
+                using (var restored = new EvdatraApiClient(_server.BaseUrl, new AuthSessionStore(folder)))
+                {
+                    Assert.Equal("designer", restored.CurrentUser.Username);
+                    await Task.Delay(TimeSpan.FromSeconds(EvdatraServerFixture.TokenLifetimeSeconds + 0.5));
+                    Assert.NotEmpty((await new EvdatraCadClient(restored).ListProjectsAsync()).Items);
+
+                    await restored.LogoutAsync();
+                    Assert.False(restored.IsAuthorized);
+                }
+
+                Assert.False(new EvdatraApiClient(_server.BaseUrl, new AuthSessionStore(folder)).IsAuthorized);
+                Assert.False(await api.RefreshAsync());
+            }
+        }
+
+        [Fact]
+        public async Task WrongPasswordAndUserWithoutCadRightsAreRefused()
+        {
+            using (var api = new EvdatraApiClient(_server.BaseUrl))
+            {
+                var wrong = await Assert.ThrowsAsync<EvdatraApiException>(() => api.LoginAsync("designer", "wrong"));
+                Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+                Assert.False(api.IsAuthorized);
+
+                await api.LoginAsync("viewer", "viewer123");
+                var denied = await Assert.ThrowsAsync<EvdatraApiException>(() => new EvdatraCadClient(api).ListProjectsAsync());
+                Assert.Equal(HttpStatusCode.Forbidden, denied.StatusCode);
+                Assert.Contains("cad_access_denied", denied.ResponseBody);
+            }
+        }
+    }
+}
