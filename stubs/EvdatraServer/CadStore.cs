@@ -59,8 +59,8 @@ public sealed class CadStore
     {
         public string RefreshToken = string.Empty;
         public SeedUser User;
-        public string AccessToken = string.Empty;
-        public DateTime AccessExpiresUtc;
+        // Every access token issued in the session, with its expiry.
+        public Dictionary<string, DateTime> AccessTokens = new();
     }
 
     private sealed class Product
@@ -153,7 +153,8 @@ public sealed class CadStore
     }
 
     /// <summary>
-    /// A known refresh token gets a new access token; the previous one stops working.
+    /// A known refresh token gets a new access token; earlier ones keep working until they expire,
+    /// so requests refreshing at the same moment do not invalidate each other.
     /// </summary>
     public AuthLoginResponse Refresh(string refreshToken)
     {
@@ -173,7 +174,7 @@ public sealed class CadStore
         lock (_sync)
         {
             _sessions.RemoveAll(s => (!string.IsNullOrEmpty(refreshToken) && s.RefreshToken == refreshToken)
-                || (!string.IsNullOrEmpty(accessToken) && s.AccessToken == accessToken));
+                || (!string.IsNullOrEmpty(accessToken) && s.AccessTokens.ContainsKey(accessToken)));
         }
     }
 
@@ -184,16 +185,16 @@ public sealed class CadStore
     {
         lock (_sync)
         {
-            var session = _sessions.FirstOrDefault(s => !string.IsNullOrEmpty(accessToken) && s.AccessToken == accessToken);
-            return session != null && session.AccessExpiresUtc > DateTime.UtcNow ? session.User : null;
+            var session = _sessions.FirstOrDefault(s => !string.IsNullOrEmpty(accessToken) && s.AccessTokens.TryGetValue(accessToken, out var expires) && expires > DateTime.UtcNow);
+            return session?.User;
         }
     }
 
     private AuthLoginResponse IssueAccessToken(Session session)
     {
-        session.AccessToken = NewToken();
-        session.AccessExpiresUtc = DateTime.UtcNow + _tokenLifetime;
-        return new AuthLoginResponse { AccessToken = session.AccessToken, User = new AuthUser { Username = session.User.Login } };
+        var token = NewToken();
+        session.AccessTokens[token] = DateTime.UtcNow + _tokenLifetime;
+        return new AuthLoginResponse { AccessToken = token, User = new AuthUser { Username = session.User.Login } };
     }
 
     public object Bootstrap() => new

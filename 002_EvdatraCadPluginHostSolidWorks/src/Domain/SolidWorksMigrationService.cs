@@ -536,11 +536,12 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
         /// checksum; otherwise uploads under a product lock that is always released. Either way
         /// the file is recorded in the manifest and the index.
         /// </summary>
-        private async Task<UploadOutcome> UploadFileAsync(MigrationRun run, MigrationItem item, string role, string path)
+        private async Task<(bool Uploaded, CadFileInfo File)> UploadFileAsync(MigrationRun run, MigrationItem item, string role, string path)
         {
             var checksum = ComputeSha256(path);
             var latest = await _cadClient.GetLatestFileAsync(item.ProductId, role, item.VariantId, run.Ct);
-            var outcome = new UploadOutcome { File = latest };
+            var uploaded = false;
+            var file = latest;
             if (latest == null || !string.Equals(latest.ChecksumSha256, checksum, StringComparison.OrdinalIgnoreCase))
             {
                 var clientInfo = new JObject
@@ -573,8 +574,8 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                         Metadata = new JObject { ["sourcePath"] = item.SourcePath, ["migrationId"] = run.Result.MigrationId },
                         ClientInfo = clientInfo
                     }, path, run.Ct);
-                    outcome.Uploaded = upload.Uploaded;
-                    outcome.File = new CadFileInfo
+                    uploaded = upload.Uploaded;
+                    file = new CadFileInfo
                     {
                         FileId = upload.FileId,
                         ProductId = upload.ProductId,
@@ -599,8 +600,8 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 }
             }
 
-            UpsertManifestFile(run, outcome.File, path);
-            return outcome;
+            UpsertManifestFile(run, file, path);
+            return (uploaded, file);
         }
 
         private void UpsertManifestFile(MigrationRun run, CadFileInfo file, string localPath)
@@ -752,11 +753,13 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
 
         private static string ResolveDocumentType(ModelDoc2 model)
         {
-            var type = model.GetType();
-            if (type == (int)swDocumentTypes_e.swDocASSEMBLY) return "assembly";
-            if (type == (int)swDocumentTypes_e.swDocPART) return "part";
-            if (type == (int)swDocumentTypes_e.swDocDRAWING) return "drawing";
-            return "other";
+            return (swDocumentTypes_e)model.GetType() switch
+            {
+                swDocumentTypes_e.swDocASSEMBLY => "assembly",
+                swDocumentTypes_e.swDocPART => "part",
+                swDocumentTypes_e.swDocDRAWING => "drawing",
+                _ => "other"
+            };
         }
 
         /// <summary>
@@ -845,12 +848,6 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
             public string Path { get; set; }
             public bool Suppressed { get; set; }
             public MigrationItem Item { get; set; }
-        }
-
-        private sealed class UploadOutcome
-        {
-            public bool Uploaded { get; set; }
-            public CadFileInfo File { get; set; }
         }
     }
 }

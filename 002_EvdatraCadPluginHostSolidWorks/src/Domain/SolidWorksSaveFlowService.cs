@@ -119,7 +119,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 }
             };
 
-            var response = await _cadClient.RegisterNodeAsync(request, ct);
+            var response = await _cadClient.RegisterNodeAsync(request, ct).ConfigureAwait(false);
             // A missing response or a product id of zero or less counts as a failed registration.
             if (response == null || response.ProductId <= 0)
             {
@@ -186,7 +186,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
             // Returns before BuildWorkspace and the manifest, which go through ResolveProjectCode.
             if (string.IsNullOrWhiteSpace(settings.ProjectCode))
             {
-                var uploadResult = await UploadExistingFileWithoutProjectAsync(path, identity, ct);
+                var uploadResult = await UploadExistingFileWithoutProjectAsync(path, identity, ct).ConfigureAwait(false);
                 return new SolidWorksSaveFlowResult
                 {
                     ProductId = identity.ProductId.Value,
@@ -213,14 +213,21 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
 
             var manifestPath = ResolveManifestPath(settings, workspace, path);
             var manifest = _manifestStore.Load(manifestPath);
+            // A project folder's manifest is shared by its products, so a BOM hash recorded for
+            // another product is no base for this one.
+            if (manifest.ProductId != identity.ProductId.Value)
+            {
+                manifest.DirectBomHash = null;
+            }
+
             // The header is overwritten on every save, so it reflects the current settings, not
             // those from when the file was created.
             EnsureManifestHeader(manifest, settings, workspace);
 
             // The upload runs before the BOM sync. If the upload throws, no BOM sync happens and
             // the final manifest save is not reached.
-            var uploadResult2 = await UploadIfChangedAsync(settings, manifest, manifestPath, path, identity, ct);
-            var bomResult = await SyncDirectBomIfNeededAsync(settings, manifest, manifestPath, model, identity, ct);
+            var uploadResult2 = await UploadIfChangedAsync(settings, manifest, manifestPath, path, identity, ct).ConfigureAwait(false);
+            var bomResult = await SyncDirectBomIfNeededAsync(settings, manifest, manifestPath, model, identity, ct).ConfigureAwait(false);
             // The final save stamps SyncedAt even when both steps were skipped.
             manifest.SyncedAt = DateTime.UtcNow;
             _manifestStore.SaveAtomic(manifestPath, manifest);
@@ -269,7 +276,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
             // null and falls through to a locked upload.
             try
             {
-                latest = await _cadClient.GetLatestFileAsync(identity.ProductId.Value, role, ct);
+                latest = await _cadClient.GetLatestFileAsync(identity.ProductId.Value, role, ct).ConfigureAwait(false);
             }
             catch
             {
@@ -297,7 +304,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 Scope = "product",
                 Note = manifestFile == null ? "SolidWorks initial upload" : "SolidWorks save upload",
                 ClientInfo = BuildClientInfo("save-upload")
-            }, ct);
+            }, ct).ConfigureAwait(false);
 
             try
             {
@@ -313,12 +320,12 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                     ChecksumSha256 = checksum,
                     Metadata = BuildFileMetadata(path),
                     ClientInfo = BuildClientInfo("save-upload")
-                }, path, ct);
+                }, path, ct).ConfigureAwait(false);
 
                 UpsertManifestFile(manifest, settings, ToFileInfo(upload, path), path, checksum);
                 // Release happens inside the try. If it throws after a successful upload, the
                 // catch tries to release again and rethrows.
-                await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload complete", false, ct);
+                await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload complete", false, ct).ConfigureAwait(false);
                 return FileUploadOutcome.Upload(upload.Revision, upload.FileId, upload.Uploaded);
             }
             catch
@@ -327,7 +334,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 // exception with its stack.
                 try
                 {
-                    await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload failed", false, ct);
+                    await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload failed", false, ct).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -353,7 +360,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
             try
             {
                 // The variant is passed to the query rather than compared afterwards.
-                latest = await _cadClient.GetLatestFileAsync(identity.ProductId.Value, role, identity.VariantId, ct);
+                latest = await _cadClient.GetLatestFileAsync(identity.ProductId.Value, role, identity.VariantId, ct).ConfigureAwait(false);
             }
             catch
             {
@@ -372,7 +379,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 Scope = identity.VariantId.HasValue && identity.VariantId.Value > 0 ? "variant" : "product",
                 Note = "SolidWorks save upload",
                 ClientInfo = BuildClientInfo("save-upload")
-            }, ct);
+            }, ct).ConfigureAwait(false);
 
             try
             {
@@ -388,16 +395,16 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                     ChecksumSha256 = checksum,
                     Metadata = BuildFileMetadata(path),
                     ClientInfo = BuildClientInfo("save-upload")
-                }, path, ct);
+                }, path, ct).ConfigureAwait(false);
 
-                await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload complete", false, ct);
+                await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload complete", false, ct).ConfigureAwait(false);
                 return FileUploadOutcome.Upload(upload.Revision, upload.FileId, upload.Uploaded);
             }
             catch
             {
                 try
                 {
-                    await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload failed", false, ct);
+                    await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload failed", false, ct).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -456,7 +463,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 BaseBomHash = manifest.DirectBomHash,
                 BomHash = hash,
                 Children = children
-            }, ct);
+            }, ct).ConfigureAwait(false);
 
             manifest.PreviousBomHash = response.PreviousBomHash;
             // The server's hash is preferred. The local hash is the fallback when the server

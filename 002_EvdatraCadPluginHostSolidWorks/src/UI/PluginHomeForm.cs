@@ -67,7 +67,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.UI
             };
             header.Controls.Add(_authLabel);
 
-            _statusPanel = new Panel { Dock = DockStyle.Top, Height = 40 };
+            _statusPanel = new Panel { Name = "statusPanel", Dock = DockStyle.Top, Height = 40 };
             _statusPanel.Resize += delegate { LayoutStatus(); };
             _statusPanel.Paint += (sender, e) => PaintStatus(e.Graphics);
 
@@ -341,6 +341,8 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.UI
             if (!lines.SequenceEqual(_statusLines))
             {
                 _statusLines = lines;
+                // The lines are painted, so they are also given as text for accessibility tools.
+                _statusPanel.AccessibleDescription = string.Join(Environment.NewLine, lines.Select(l => l.Key));
                 LayoutStatus();
                 _statusPanel.Invalidate();
             }

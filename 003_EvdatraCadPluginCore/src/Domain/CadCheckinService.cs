@@ -44,7 +44,7 @@ namespace Evdatra.CadPlugin.Core.Domain
             string role,
             CancellationToken ct = default(CancellationToken))
         {
-            var workspace = await LoadWorkspaceAsync(settings, productId, variantId, ct);
+            var workspace = await LoadWorkspaceAsync(settings, productId, variantId, ct).ConfigureAwait(false);
             var manifestPath = _pathPolicy.GetManifestPath(settings?.WorkspaceRoot, workspace);
             var manifest = _manifestStore.Load(manifestPath);
             var latest = FindBestFile(workspace, localFilePath, role);
@@ -61,7 +61,7 @@ namespace Evdatra.CadPlugin.Core.Domain
                 Scope = scope,
                 Note = "SolidWorks checkout",
                 ClientInfo = BuildClientInfo()
-            }, ct);
+            }, ct).ConfigureAwait(false);
 
             // The lock must be recorded before the save below, or a later check-in finds no lock
             // token.
@@ -117,7 +117,7 @@ namespace Evdatra.CadPlugin.Core.Domain
                 throw new FileNotFoundException("Local CAD file was not found.", localFilePath);
             }
 
-            var workspace = await LoadWorkspaceAsync(settings, productId, variantId, ct);
+            var workspace = await LoadWorkspaceAsync(settings, productId, variantId, ct).ConfigureAwait(false);
             var manifestPath = _pathPolicy.GetManifestPath(settings?.WorkspaceRoot, workspace);
             var manifest = _manifestStore.Load(manifestPath);
             var manifestFile = FindManifestFile(manifest, localFilePath);
@@ -142,7 +142,7 @@ namespace Evdatra.CadPlugin.Core.Domain
                 string.Equals(localChecksum, baseChecksum, StringComparison.OrdinalIgnoreCase))
             {
                 // An unchanged file is not uploaded, but the lock is still released.
-                var releasedUnchanged = await TryReleaseAndRemoveAsync(manifest, manifestPath, activeLock, "check-in unchanged", ct);
+                var releasedUnchanged = await TryReleaseAndRemoveAsync(manifest, manifestPath, activeLock, "check-in unchanged", ct).ConfigureAwait(false);
                 return new CadCheckinResult
                 {
                     Uploaded = false,
@@ -169,7 +169,7 @@ namespace Evdatra.CadPlugin.Core.Domain
                 ChecksumSha256 = localChecksum,
                 Metadata = BuildFileMetadata(localFilePath),
                 ClientInfo = BuildClientInfo()
-            }, localFilePath, ct);
+            }, localFilePath, ct).ConfigureAwait(false);
 
             // The uploaded revision becomes the new base, so checking in the same unchanged file
             // again is skipped as unchanged.
@@ -186,7 +186,7 @@ namespace Evdatra.CadPlugin.Core.Domain
 
             // A failed release does not fail the check-in. Released reports the outcome, and the
             // lock stays in the manifest for ReleaseAsync.
-            var released = await TryReleaseAndRemoveAsync(manifest, manifestPath, activeLock, "check-in complete", ct);
+            var released = await TryReleaseAndRemoveAsync(manifest, manifestPath, activeLock, "check-in complete", ct).ConfigureAwait(false);
             return new CadCheckinResult
             {
                 Uploaded = upload.Uploaded,
@@ -207,7 +207,7 @@ namespace Evdatra.CadPlugin.Core.Domain
             int? variantId,
             CancellationToken ct = default(CancellationToken))
         {
-            var workspace = await LoadWorkspaceAsync(settings, productId, variantId, ct);
+            var workspace = await LoadWorkspaceAsync(settings, productId, variantId, ct).ConfigureAwait(false);
             var manifestPath = _pathPolicy.GetManifestPath(settings?.WorkspaceRoot, workspace);
             var manifest = _manifestStore.Load(manifestPath);
             // Unlike check-in, any matching lock is accepted here, even one without a token.
@@ -221,7 +221,7 @@ namespace Evdatra.CadPlugin.Core.Domain
 
             // The server is released first. If that throws, the local lock remains and the release
             // can be retried.
-            await _cadClient.ReleaseLockAsync(lockInfo.LockId, "manual release", false, ct);
+            await _cadClient.ReleaseLockAsync(lockInfo.LockId, "manual release", false, ct).ConfigureAwait(false);
             manifest.Locks.Remove(lockInfo);
             _manifestStore.SaveAtomic(manifestPath, manifest);
             return new CadReleaseResult { LockId = lockInfo.LockId, ManifestPath = manifestPath };
@@ -230,7 +230,7 @@ namespace Evdatra.CadPlugin.Core.Domain
         private async Task<CadWorkspace> LoadWorkspaceAsync(PluginSettings settings, int productId, int? variantId, CancellationToken ct)
         {
             var projectCode = EvdatraCadClient.RequireProjectCode(settings?.ProjectCode);
-            return await _cadClient.GetWorkspaceAsync(productId, variantId, projectCode, ct);
+            return await _cadClient.GetWorkspaceAsync(productId, variantId, projectCode, ct).ConfigureAwait(false);
         }
 
         private async Task<bool> TryReleaseAndRemoveAsync(
@@ -244,7 +244,7 @@ namespace Evdatra.CadPlugin.Core.Domain
             // manifest. A failed save after a successful server release also returns false.
             try
             {
-                await _cadClient.ReleaseLockAsync(activeLock.LockId, reason, false, ct);
+                await _cadClient.ReleaseLockAsync(activeLock.LockId, reason, false, ct).ConfigureAwait(false);
                 manifest.Locks.Remove(activeLock);
                 _manifestStore.SaveAtomic(manifestPath, manifest);
                 return true;

@@ -78,7 +78,7 @@ namespace Evdatra.CadPlugin.Core.Domain
             var workspaceRoot = settings?.WorkspaceRoot;
             var projectCode = EvdatraCadClient.RequireProjectCode(settings?.ProjectCode);
             ReportProgress(progress, 0, 0, 0, 0, null, "Подготовка: запрос структуры сборки");
-            var workspace = await _cadClient.GetWorkspaceAsync(productId, variantId, projectCode, ct);
+            var workspace = await _cadClient.GetWorkspaceAsync(productId, variantId, projectCode, ct).ConfigureAwait(false);
             var productRoot = _pathPolicy.GetProductRoot(workspaceRoot, workspace);
             var manifestPath = _pathPolicy.GetManifestPath(workspaceRoot, workspace);
             var manifest = _manifestStore.Load(manifestPath);
@@ -88,7 +88,7 @@ namespace Evdatra.CadPlugin.Core.Domain
                 ProjectCode = projectCode,
                 Items = new List<CadWorkspaceItem> { new CadWorkspaceItem { ProductId = productId, VariantId = variantId } },
                 LocalFiles = _indexStore.LoadLocalFiles(settings?.WorkspaceRoot)
-            }, ct);
+            }, ct).ConfigureAwait(false);
             // The set removes duplicates when one id appears in both Missing and Stale.
             var downloadIds = new HashSet<int>(
                 ExtractFileIds(estimate?.Missing).Concat(ExtractFileIds(estimate?.Stale)));
@@ -148,7 +148,7 @@ namespace Evdatra.CadPlugin.Core.Domain
                 {
                     ReportProgress(progress, filesToDownload.Count, processedDownloadFiles, totalBytesToDownload,
                         downloadedBytes, file, "Скачивание");
-                    await _cadClient.DownloadFileAsync(file, tmp, ct);
+                    await _cadClient.DownloadFileAsync(file, tmp, ct).ConfigureAwait(false);
                     var dir = Path.GetDirectoryName(destination);
                     if (!string.IsNullOrWhiteSpace(dir)) Directory.CreateDirectory(dir);
                     // File.Move on .NET Framework throws when the target exists, so the old copy

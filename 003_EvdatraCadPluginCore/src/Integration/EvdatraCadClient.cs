@@ -80,7 +80,7 @@ namespace Evdatra.CadPlugin.Core.Integration
                 {
                     new CadWorkspaceItem { ProductId = productId, VariantId = variantId }
                 }
-            }, ct);
+            }, ct).ConfigureAwait(false);
 
             // If the server returns no root for this product, a minimal root is built from the
             // inputs with the placeholder name "product", so callers always get a non-null Root.
@@ -174,7 +174,7 @@ namespace Evdatra.CadPlugin.Core.Integration
             string role,
             CancellationToken ct = default(CancellationToken))
         {
-            return await GetLatestFileAsync(productId, role, null, ct);
+            return await GetLatestFileAsync(productId, role, null, ct).ConfigureAwait(false);
         }
 
         public async Task<CadFileInfo> GetLatestFileAsync(
@@ -192,7 +192,7 @@ namespace Evdatra.CadPlugin.Core.Integration
                     query += AppendQuery(query, "variantId", variantId.Value.ToString());
                 return await WithBootstrapAsync(
                     () => _apiClient.GetJsonAsync<CadFileInfo>("/api/cad/files/" + productId + "/latest" + query, ct),
-                    ct);
+                    ct).ConfigureAwait(false);
             }
             catch (EvdatraApiException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
@@ -314,7 +314,7 @@ namespace Evdatra.CadPlugin.Core.Integration
             // Authorization is refreshed before the cache check because a refresh can change
             // SessionVersion, which must be compared afterwards.
             if (!_apiClient.IsAuthorized)
-                await _apiClient.RefreshAsync(ct);
+                await _apiClient.RefreshAsync(ct).ConfigureAwait(false);
 
             // Reuse the cached bootstrap only if it came from the current session.
             if (_bootstrap != null && _bootstrapSessionVersion == _apiClient.SessionVersion)
@@ -322,13 +322,13 @@ namespace Evdatra.CadPlugin.Core.Integration
 
             try
             {
-                _bootstrap = await _apiClient.GetJsonAsync<CadBootstrapResponse>("/api/cad/bootstrap", ct);
+                _bootstrap = await _apiClient.GetJsonAsync<CadBootstrapResponse>("/api/cad/bootstrap", ct).ConfigureAwait(false);
             }
             catch (EvdatraApiException ex) when (ex.StatusCode == HttpStatusCode.Forbidden)
             {
-                if (!await _apiClient.RefreshAsync(ct))
+                if (!await _apiClient.RefreshAsync(ct).ConfigureAwait(false))
                     throw;
-                _bootstrap = await _apiClient.GetJsonAsync<CadBootstrapResponse>("/api/cad/bootstrap", ct);
+                _bootstrap = await _apiClient.GetJsonAsync<CadBootstrapResponse>("/api/cad/bootstrap", ct).ConfigureAwait(false);
             }
 
             // The version is read only after a successful fetch, so a failed fetch never marks the
@@ -344,14 +344,14 @@ namespace Evdatra.CadPlugin.Core.Integration
         /// </summary>
         private async Task<T> WithBootstrapAsync<T>(Func<Task<T>> action, CancellationToken ct)
         {
-            await EnsureBootstrapAsync(ct);
-            return await action();
+            await EnsureBootstrapAsync(ct).ConfigureAwait(false);
+            return await action().ConfigureAwait(false);
         }
 
         private async Task WithBootstrapAsync(Func<Task> action, CancellationToken ct)
         {
-            await EnsureBootstrapAsync(ct);
-            await action();
+            await EnsureBootstrapAsync(ct).ConfigureAwait(false);
+            await action().ConfigureAwait(false);
         }
 
         /// <summary>
