@@ -175,19 +175,21 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.UI
             {
                 Name = name,
                 Dock = DockStyle.Fill,
-                View = View.Tile,
-                LargeImageList = _previews,
+                View = View.Details,
+                HeaderStyle = ColumnHeaderStyle.None,
+                SmallImageList = _previews,
                 FullRowSelect = true,
                 HideSelection = false,
                 MultiSelect = false,
-                OwnerDraw = true,
-                TileSize = new Size(280, PreviewSize + 8)
+                OwnerDraw = true
             };
             list.DrawItem += (sender, e) => DrawTile(list, e);
-            // Tile view shows a sub-item only when a column exists for it.
+            list.DrawSubItem += (sender, e) => e.DrawDefault = false;
+            // One row per item: the title column spans the list, the subtitle column is drawn by
+            // DrawTile.
             list.Columns.Add("title");
-            list.Columns.Add("subtitle");
-            list.Resize += delegate { list.TileSize = new Size(Math.Max(120, list.Width - SystemInformation.VerticalScrollBarWidth - 8), PreviewSize + 8); };
+            list.Columns.Add("subtitle", 0);
+            list.Resize += delegate { list.Columns[0].Width = Math.Max(120, list.ClientSize.Width); };
             list.DoubleClick += delegate
             {
                 if (list.SelectedItems.Count > 0)
@@ -200,15 +202,11 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.UI
         }
 
         /// <summary>
-        /// Draws the preview with the title and the subtitle beside it, the same with or without
-        /// visual styles (without them the list would fall back to plain icons).
+        /// Draws the preview with the title and the subtitle beside it across the row.
         /// </summary>
         private void DrawTile(ListView list, DrawListViewItemEventArgs e)
         {
-            // Mono sizes an item to its text, so the row takes the tile width, kept inside the
-            // visible part of the list.
-            int width = Math.Min(list.TileSize.Width, list.Width - SystemInformation.VerticalScrollBarWidth - 8 - Math.Max(0, e.Bounds.Left));
-            Rectangle bounds = new Rectangle(e.Bounds.Left, e.Bounds.Top, Math.Max(PreviewSize + 20, width), e.Bounds.Height);
+            Rectangle bounds = new Rectangle(e.Bounds.Left, e.Bounds.Top, Math.Max(PreviewSize + 20, list.ClientSize.Width), e.Bounds.Height);
             bool selected = e.Item.Selected;
             using (var back = new SolidBrush(selected ? SystemColors.Highlight : list.BackColor))
             {
