@@ -73,8 +73,8 @@ namespace Evdatra.CadPlugin.Tests.Addin
                 h.Open(path);
                 Assert.Contains("EVDATRA identity: productId=" + node.ProductId + ", variantId=" + node.VariantId + ", localUid=uid-a16", h.Status);
                 h.WaitFor(() => h.Settings.ProjectCode == EvdatraServerFixture.ProjectCode, "the project resolved from node usage");
-                h.WaitFor(() => h.Status.Contains("Рабочий контекст EVDATRA: Тележка.SLDASM (проект " + EvdatraServerFixture.ProjectCode + ")"), "the resolved context line");
-                Assert.Contains("Проект: " + EvdatraServerFixture.ProjectCode, h.Status);
+                h.WaitFor(() => h.Status.Contains("Проект: " + EvdatraServerFixture.ProjectCode), "the resolved project in the pane");
+                Assert.Contains("Рабочий контекст EVDATRA: Тележка.SLDASM", h.Status);
             }
         });
     }

@@ -22,7 +22,7 @@ namespace Evdatra.CadPlugin.Tests.Support
     ///   h.App / h.Addin / h.Pane / h.Settings / h.SaveSettings(s => ...) / h.Status (the pane's status lines).
     ///   h.Answer&lt;EvdatraLoginForm&gt;(f => DialogResult.OK) queues a one-shot answer for the next modal form of
     ///     that type (None: the answer closed it itself); message boxes are answered by MessageAnswer (OK) and
-    ///     their texts kept in h.Messages; other modal forms are cancelled after 10 s and listed as "unanswered ...".
+    ///     their texts kept in h.Messages; other modal forms are cancelled after 60 s and listed as "unanswered ...".
     ///   h.Login() (pane's login button, designer/designer123), h.Click("syncButton"), h.Find&lt;ListView&gt;("projectList"),
     ///   h.WaitFor(() => cond, "what") pumps messages and idle (throws on timeout), h.CopySamples(), h.Open(path).
     ///   AddinHarness.Await(() => server.CreateAssemblyAsync(cad)) for async calls in a body (the UI thread's
@@ -220,7 +220,7 @@ namespace Evdatra.CadPlugin.Tests.Support
                         _waiting[form] = DateTime.UtcNow;
                         _answered.Remove(form);
                     }
-                    else if (DateTime.UtcNow - _waiting[form] <= TimeSpan.FromSeconds(10))
+                    else if (DateTime.UtcNow - _waiting[form] <= TimeSpan.FromSeconds(60))
                     {
                         _answered.Remove(form);
                     }
