@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -13,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using Evdatra.CadPlugin.Core.Contracts;
+using Evdatra.CadPlugin.Core.Domain;
 using Evdatra.CadPlugin.Core.Infrastructure.Workspace;
 using Evdatra.CadPlugin.Core.Integration;
 using Evdatra.CadPlugin.Host.SolidWorks.Infrastructure;
@@ -330,7 +329,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 relinked = Relink(run, staged, references);
             }
 
-            if (File.Exists(item.TargetPath) && ComputeSha256(staged) == ComputeSha256(item.TargetPath))
+            if (File.Exists(item.TargetPath) && PluginUpdateService.ComputeSha256(staged) == PluginUpdateService.ComputeSha256(item.TargetPath))
             {
                 run.Result.CopySkipped++;
                 run.Result.RelinkSkipped += relinked;
@@ -410,7 +409,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
         private async Task PreviewAsync(MigrationRun run, MigrationItem item)
         {
             run.Result.PreviewProcessed++;
-            var sourceChecksum = ComputeSha256(item.TargetPath);
+            var sourceChecksum = PluginUpdateService.ComputeSha256(item.TargetPath);
             var entry = _indexStore.FindPreview(run.Settings, item.ProductId, item.VariantId, sourceChecksum);
             if (entry != null && entry.ServerFileId > 0 && File.Exists(entry.LocalAbsolutePath))
             {
@@ -448,7 +447,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 return;
             }
 
-            var hash = ComputeBomHash(children);
+            var hash = SolidWorksSaveFlowService.ComputeBomHash(children);
             if (!string.IsNullOrWhiteSpace(baseHash) && string.Equals(baseHash, hash, StringComparison.OrdinalIgnoreCase))
             {
                 run.Result.DirectBomSkipped++;
@@ -538,7 +537,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
         /// </summary>
         private async Task<(bool Uploaded, CadFileInfo File)> UploadFileAsync(MigrationRun run, MigrationItem item, string role, string path)
         {
-            var checksum = ComputeSha256(path);
+            var checksum = PluginUpdateService.ComputeSha256(path);
             var latest = await _cadClient.GetLatestFileAsync(item.ProductId, role, item.VariantId, run.Ct);
             var uploaded = false;
             var file = latest;
@@ -760,40 +759,6 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 swDocumentTypes_e.swDocDRAWING => "drawing",
                 _ => "other"
             };
-        }
-
-        /// <summary>
-        /// The same normalized text the save flow hashes, so a later save of the root finds the
-        /// manifest's hash unchanged.
-        /// </summary>
-        private static string ComputeBomHash(List<CadDirectBomChild> children)
-        {
-            var normalized = JsonConvert.SerializeObject(children.Select(c => new
-            {
-                productId = c.ProductId,
-                variantId = c.VariantId,
-                quantity = c.Quantity,
-                parentConfiguration = c.ParentConfiguration ?? string.Empty,
-                childConfiguration = c.ChildConfiguration ?? string.Empty
-            }));
-            using (var sha = SHA256.Create())
-            {
-                return ToHex(sha.ComputeHash(Encoding.UTF8.GetBytes(normalized)));
-            }
-        }
-
-        private static string ComputeSha256(string path)
-        {
-            using (var sha = SHA256.Create())
-            using (var stream = File.OpenRead(path))
-            {
-                return ToHex(sha.ComputeHash(stream));
-            }
-        }
-
-        private static string ToHex(byte[] hash)
-        {
-            return BitConverter.ToString(hash).Replace("-", string.Empty).ToLowerInvariant();
         }
 
         private static string NullIfBlank(string value)

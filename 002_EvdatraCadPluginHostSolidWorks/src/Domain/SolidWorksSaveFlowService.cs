@@ -858,7 +858,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
             }
         }
 
-        private static string ComputeBomHash(List<CadDirectBomChild> children)
+        internal static string ComputeBomHash(List<CadDirectBomChild> children)
         {
             // InstanceKey and Suppressed are left out, so renaming instances does not change the
             // hash. The property order here is part of the hashed text.
