@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Evdatra.CadPlugin.Core.Infrastructure.Auth;
@@ -47,6 +48,21 @@ namespace Evdatra.CadPlugin.Tests.Integration
 
                 Assert.False(new EvdatraApiClient(_server.BaseUrl, new AuthSessionStore(folder)).IsAuthorized);
                 Assert.False(await api.RefreshAsync());
+            }
+        }
+
+        [Fact]
+        public async Task RequestsRefreshingAtOnceDoNotFailEachOther()
+        {
+            using (var api = new EvdatraApiClient(_server.BaseUrl, new AuthSessionStore("evdatra-session-" + Guid.NewGuid().ToString("N"))))
+            {
+                await api.LoginAsync("designer", "designer123");
+                var cad = new EvdatraCadClient(api);
+                await Task.Delay(TimeSpan.FromSeconds(EvdatraServerFixture.TokenLifetimeSeconds + 0.5));
+
+                // Each request finds the token expired and refreshes it, saving the session file.
+                var results = await Task.WhenAll(Enumerable.Range(0, 16).Select(_ => cad.ListProjectsAsync()));
+                Assert.All(results, r => Assert.NotEmpty(r.Items));
             }
         }
 

@@ -16,6 +16,7 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Auth
     /// </summary>
     public sealed class AuthSessionStore
     {
+        private static readonly object FileWriteLock = new object();
         private readonly string _filePath;
 
         public AuthSessionStore(string appFolderName)
@@ -137,7 +138,12 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Auth
             }
 
             var json = JsonConvert.SerializeObject(file, Formatting.Indented);
-            File.WriteAllText(_filePath, json);
+            // Requests that refresh at the same moment each save; one write at a time keeps them
+            // from failing each other on the shared file.
+            lock (FileWriteLock)
+            {
+                File.WriteAllText(_filePath, json);
+            }
         }
 
         /// <summary>
