@@ -1155,6 +1155,9 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
 
             try
             {
+                // The check-in uploads the file itself, so the save below must not start the
+                // after-save upload. The finally block clears the flag.
+                _saveFlowRunning = true;
                 if (!TrySaveActiveModel(model, out string saveError))
                 {
                     System.Windows.Forms.MessageBox.Show(
@@ -1197,6 +1200,10 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
                     System.Windows.Forms.MessageBoxButtons.OK,
                     System.Windows.Forms.MessageBoxIcon.Error);
                 return 0;
+            }
+            finally
+            {
+                _saveFlowRunning = false;
             }
         }
 

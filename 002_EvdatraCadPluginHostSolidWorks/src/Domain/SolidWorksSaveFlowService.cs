@@ -334,7 +334,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 // exception with its stack.
                 try
                 {
-                    await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload failed", false, ct).ConfigureAwait(false);
+                    await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload failed", false, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -404,7 +404,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
             {
                 try
                 {
-                    await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload failed", false, ct).ConfigureAwait(false);
+                    await _cadClient.ReleaseLockAsync(lockInfo.LockId, "save upload failed", false, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -790,8 +790,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
 
         /// <summary>
         /// GetTitle may include an extension. Adding and then stripping one normalises both cases:
-        /// "Bracket.SLDPRT" and "Bracket" both give "Bracket". A title like "v1.2" already counts
-        /// as having an extension, so it comes back as "v1".
+        /// "Bracket.SLDPRT" and "Bracket" both give "Bracket". A title like "v1.2" keeps its dot.
         /// </summary>
         private static string ResolveTitle(ModelDoc2 model, string requestedFileName, string extension)
         {
@@ -810,20 +809,22 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
         }
 
         /// <summary>
-        /// Keeps only the last path segment, appends the extension only when there is none, then
-        /// replaces invalid file-name characters. For example, "A*B" becomes "A_B.SLDPRT".
+        /// Replaces invalid file-name characters, path separators included, so the whole name stays
+        /// one segment, then appends the extension unless the name already ends with it. For
+        /// example, "A*B" becomes "A_B.SLDPRT" and "Vtulka v1.2" becomes "Vtulka v1.2.SLDPRT".
         /// </summary>
         private static string EnsureExtension(string fileName, string extension)
         {
-            var fixedName = string.IsNullOrWhiteSpace(fileName) ? "CAD document" : Path.GetFileName(fileName.Trim());
-            if (string.IsNullOrWhiteSpace(Path.GetExtension(fixedName)))
-            {
-                fixedName += extension;
-            }
-
+            var fixedName = string.IsNullOrWhiteSpace(fileName) ? "CAD document" : fileName.Trim();
             foreach (var ch in Path.GetInvalidFileNameChars())
             {
                 fixedName = fixedName.Replace(ch, '_');
+            }
+
+            fixedName = Path.GetFileName(fixedName);
+            if (!string.Equals(Path.GetExtension(fixedName), extension, StringComparison.OrdinalIgnoreCase))
+            {
+                fixedName += extension;
             }
 
             return fixedName;

@@ -475,8 +475,10 @@ namespace Evdatra.CadPlugin.Core.Integration
 
         private static string NormalizeBaseUrl(string baseUrl)
         {
+            // One trailing slash, so that relative paths resolve below a server hosted under a
+            // sub-path instead of replacing its last segment.
             var value = (baseUrl ?? string.Empty).Trim().TrimEnd('/');
-            return string.IsNullOrWhiteSpace(value) ? "https://cad-service.example" : value;
+            return (string.IsNullOrWhiteSpace(value) ? "https://cad-service.example" : value) + "/";
         }
     }
 

@@ -153,7 +153,9 @@ public sealed class MainForm : Form
                     return;
                 }
 
-                doc.Extension.SaveAs(dialog.FileName, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref errors, ref warnings);
+                // As SolidWorks does, a name typed without the document's extension gets it.
+                string name = dialog.FileName.EndsWith(ext, StringComparison.OrdinalIgnoreCase) ? dialog.FileName : dialog.FileName + ext;
+                doc.Extension.SaveAs(name, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref errors, ref warnings);
             }
         }
 

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Evdatra.CadPlugin.Core.Infrastructure.Auth;
 using Evdatra.CadPlugin.Core.Integration;
@@ -79,6 +82,49 @@ namespace Evdatra.CadPlugin.Tests.Integration
                 var denied = await Assert.ThrowsAsync<EvdatraApiException>(() => new EvdatraCadClient(api).ListProjectsAsync());
                 Assert.Equal(HttpStatusCode.Forbidden, denied.StatusCode);
                 Assert.Contains("cad_access_denied", denied.ResponseBody);
+            }
+        }
+
+        [Fact]
+        public async Task ServerUnderASubPathGetsItsRequestsAndTheRestoredRefreshCookie()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var root = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            var seen = new List<string>();
+            using (var server = new HttpListener())
+            {
+                // Answers every path, so a request that lost the sub-path is seen too.
+                server.Prefixes.Add(root);
+                server.Start();
+                var answering = Task.Run(async () =>
+                {
+                    for (var i = 0; i < 2; i++)
+                    {
+                        var context = await server.GetContextAsync();
+                        seen.Add(context.Request.Url.AbsolutePath + " " + context.Request.Headers["Cookie"]);
+                        context.Response.Headers.Add("Set-Cookie", "evdatra_refresh=r" + i + "; Path=/evdatra/api/auth");
+                        var body = Encoding.UTF8.GetBytes("{\"accessToken\":\"a" + i + "\",\"user\":{\"username\":\"designer\"}}");
+                        context.Response.ContentType = "application/json";
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                });
+
+                var folder = "evdatra-session-" + Guid.NewGuid().ToString("N");
+                using (var api = new EvdatraApiClient(root + "evdatra", new AuthSessionStore(folder)))
+                {
+                    await api.LoginAsync("designer", "designer123");
+                }
+
+                using (var restored = new EvdatraApiClient(root + "evdatra", new AuthSessionStore(folder)))
+                {
+                    Assert.True(await restored.RefreshAsync());
+                }
+
+                await answering;
+                Assert.Equal(new[] { "/evdatra/api/auth/login ", "/evdatra/api/auth/refresh evdatra_refresh=r0" }, seen);
             }
         }
     }

@@ -148,8 +148,8 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Auth
 
         /// <summary>
         /// GetCookies returns only cookies whose path matches the request URI, so several paths are
-        /// probed to collect cookies scoped below /api or /api/auth. A cookie seen by several
-        /// probes is yielded once, keyed by name, domain and path, ignoring case.
+        /// probed to collect cookies scoped below the server URL's api or api/auth. A cookie seen
+        /// by several probes is yielded once, keyed by name, domain and path, ignoring case.
         /// </summary>
         private static IEnumerable<Cookie> CollectCookies(Uri baseUri, CookieContainer container)
         {
@@ -184,10 +184,10 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Auth
         private static IEnumerable<Uri> GetCookieProbeUris(Uri baseUri)
         {
             yield return new Uri(baseUri, "/");
-            yield return new Uri(baseUri, "/api");
-            yield return new Uri(baseUri, "/api/auth/login");
-            yield return new Uri(baseUri, "/api/auth/refresh");
-            yield return new Uri(baseUri, "/api/auth/logout");
+            yield return new Uri(baseUri, "api");
+            yield return new Uri(baseUri, "api/auth/login");
+            yield return new Uri(baseUri, "api/auth/refresh");
+            yield return new Uri(baseUri, "api/auth/logout");
         }
 
         public void Clear()
