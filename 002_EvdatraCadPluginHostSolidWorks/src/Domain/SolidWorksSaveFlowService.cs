@@ -821,7 +821,6 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 fixedName = fixedName.Replace(ch, '_');
             }
 
-            fixedName = Path.GetFileName(fixedName);
             if (!string.Equals(Path.GetExtension(fixedName), extension, StringComparison.OrdinalIgnoreCase))
             {
                 fixedName += extension;
