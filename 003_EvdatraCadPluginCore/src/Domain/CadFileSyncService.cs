@@ -58,7 +58,7 @@ namespace Evdatra.CadPlugin.Core.Domain
             EvdatraCadClient cadClient,
             WorkspacePathPolicy pathPolicy,
             WorkspaceManifestStore manifestStore,
-            WorkspaceIndexStore? indexStore = null)
+            WorkspaceIndexStore indexStore = null)
         {
             _cadClient = cadClient ?? throw new ArgumentNullException(nameof(cadClient));
             _pathPolicy = pathPolicy ?? throw new ArgumentNullException(nameof(pathPolicy));
@@ -71,7 +71,7 @@ namespace Evdatra.CadPlugin.Core.Domain
             PluginSettings settings,
             int productId,
             int? variantId,
-            IProgress<CadFileSyncProgress>? progress = null,
+            IProgress<CadFileSyncProgress> progress = null,
             CancellationToken ct = default(CancellationToken))
         {
             if (productId <= 0) throw new ArgumentOutOfRangeException(nameof(productId), "Product id must be positive.");
@@ -200,8 +200,8 @@ namespace Evdatra.CadPlugin.Core.Domain
             return result;
         }
 
-        private static void ReportProgress(IProgress<CadFileSyncProgress>? progress, int totalFiles, int downloadedFiles,
-            long totalBytes, long downloadedBytes, CadFileInfo? currentFile, string phase)
+        private static void ReportProgress(IProgress<CadFileSyncProgress> progress, int totalFiles, int downloadedFiles,
+            long totalBytes, long downloadedBytes, CadFileInfo currentFile, string phase)
         {
             progress?.Report(new CadFileSyncProgress
             {
@@ -255,7 +255,7 @@ namespace Evdatra.CadPlugin.Core.Domain
         /// Accepts a single integer, an array of integers, or an array of objects carrying "fileId"
         /// or, failing that, "id". Any other shape adds no ids.
         /// </summary>
-        private static IEnumerable<int> ExtractFileIds(JToken? token)
+        private static IEnumerable<int> ExtractFileIds(JToken token)
         {
             if (token == null || token.Type == JTokenType.Null)
                 yield break;
@@ -362,7 +362,7 @@ namespace Evdatra.CadPlugin.Core.Domain
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var productIdByVariantId = (workspace.Nodes ?? new List<CadWorkspaceNode>())
                 .Where(node => node.VariantId.HasValue && node.ProductId > 0)
-                .GroupBy(node => node.VariantId!.Value)
+                .GroupBy(node => node.VariantId.Value)
                 .ToDictionary(group => group.Key, group => group.First().ProductId);
 
             AddIdentity(new CadIdentity(productId, variantId), result, queue, seen);

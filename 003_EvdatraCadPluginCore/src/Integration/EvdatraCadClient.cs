@@ -35,7 +35,7 @@ namespace Evdatra.CadPlugin.Core.Integration
             CancellationToken ct = default(CancellationToken))
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
-            request.ProjectCode = RequireProjectCode(request?.ProjectCode);
+            request.ProjectCode = RequireProjectCode(request.ProjectCode);
             return WithBootstrapAsync(
                 () => _apiClient.PostJsonAsync<CadSyncRequest, CadSyncResponse>("/api/cad/sync", request, ct),
                 ct);
@@ -46,7 +46,7 @@ namespace Evdatra.CadPlugin.Core.Integration
             CancellationToken ct = default(CancellationToken))
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
-            request.ProjectCode = RequireProjectCode(request?.ProjectCode);
+            request.ProjectCode = RequireProjectCode(request.ProjectCode);
             return WithBootstrapAsync(
                 () => _apiClient.PostJsonAsync<CadNodeRegisterRequest, CadNodeRegisterResponse>("/api/cad/nodes/register", request, ct),
                 ct);
@@ -57,7 +57,7 @@ namespace Evdatra.CadPlugin.Core.Integration
             CancellationToken ct = default(CancellationToken))
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
-            request.ProjectCode = RequireProjectCode(request?.ProjectCode);
+            request.ProjectCode = RequireProjectCode(request.ProjectCode);
             // Direct BOM sync uses the same route as node sync, so the mode is forced here and any
             // node the caller set is cleared before sending.
             request.Mode = "sync_direct_bom";
@@ -106,7 +106,7 @@ namespace Evdatra.CadPlugin.Core.Integration
             CancellationToken ct = default(CancellationToken))
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
-            request.ProjectCode = RequireProjectCode(request?.ProjectCode);
+            request.ProjectCode = RequireProjectCode(request.ProjectCode);
             return WithBootstrapAsync(
                 () => _apiClient.PostJsonAsync<CadWorkspaceByProductsRequest, CadWorkspaceBatchResponse>("/api/cad/workspaces/by-products", request, ct),
                 ct);
@@ -117,7 +117,7 @@ namespace Evdatra.CadPlugin.Core.Integration
             CancellationToken ct = default(CancellationToken))
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
-            request.ProjectCode = RequireProjectCode(request?.ProjectCode);
+            request.ProjectCode = RequireProjectCode(request.ProjectCode);
             return WithBootstrapAsync(
                 () => _apiClient.PostJsonAsync<CadWorkspaceEstimateRequest, CadWorkspaceEstimateResponse>("/api/cad/workspaces/estimate", request, ct),
                 ct);

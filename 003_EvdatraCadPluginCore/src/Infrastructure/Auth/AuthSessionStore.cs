@@ -209,7 +209,7 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Auth
             var plain = Encoding.UTF8.GetBytes(value ?? string.Empty);
             // Protect and Unprotect must use the same entropy, or files written earlier stop
             // decrypting.
-            var entropy = (byte[])null;
+            byte[] entropy = null;
             var protectedBytes = ProtectedData.Protect(plain, entropy, DataProtectionScope.CurrentUser);
             return Convert.ToBase64String(protectedBytes);
         }
@@ -222,7 +222,7 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Auth
             try
             {
                 var protectedBytes = Convert.FromBase64String(value ?? string.Empty);
-                var entropy = (byte[])null;
+                byte[] entropy = null;
                 var plainBytes = ProtectedData.Unprotect(protectedBytes, entropy, DataProtectionScope.CurrentUser);
                 return Encoding.UTF8.GetString(plainBytes);
             }

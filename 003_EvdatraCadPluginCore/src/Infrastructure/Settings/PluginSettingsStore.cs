@@ -14,10 +14,10 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Settings
         /// </summary>
         public PluginSettingsStore(string appFolderName)
         {
-            var basePath = string.IsNullOrWhiteSpace(appFolderName) ? "Evdatra.CadPlugin" : appFolderName.Trim();
+            var folderName = string.IsNullOrWhiteSpace(appFolderName) ? "Evdatra.CadPlugin" : appFolderName.Trim();
             var directory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                basePath);
+                folderName);
             Directory.CreateDirectory(directory);
             _filePath = Path.Combine(directory, "settings.json");
         }
@@ -67,8 +67,8 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Settings
             // A blank URL, or one equal to or ending in the old relative release path, is replaced
             // by the default absolute manifest URL. Any other value is kept, trimmed.
             if (string.IsNullOrWhiteSpace(manifestUrl)
-                || string.Equals(manifestUrl, "/api/releases/evdatra-cad-plugin-solidworks/manifest?channel=stable", StringComparison.OrdinalIgnoreCase)
-                || manifestUrl.EndsWith("/api/releases/evdatra-cad-plugin-solidworks/manifest?channel=stable", StringComparison.OrdinalIgnoreCase))
+                || string.Equals(manifestUrl, PluginSettings.LegacyApiUpdateManifestPath, StringComparison.OrdinalIgnoreCase)
+                || manifestUrl.EndsWith(PluginSettings.LegacyApiUpdateManifestPath, StringComparison.OrdinalIgnoreCase))
             {
                 value.UpdateManifestUrl = PluginSettings.DefaultUpdateManifestUrl;
             }

@@ -82,7 +82,7 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Workspace
             {
                 // file_id is the primary key, so storing the same file again overwrites every
                 // column of its row and never adds a second row.
-                command.CommandText = "" +
+                command.CommandText =
                     "insert into cad_file_mapping " +
                     "(file_id, product_id, variant_id, role, revision, checksum_sha256, byte_size, local_relative_path, local_absolute_path, downloaded_at, project_code) " +
                     "values (@file_id, @product_id, @variant_id, @role, @revision, @checksum_sha256, @byte_size, @local_relative_path, @local_absolute_path, @downloaded_at, @project_code) " +
@@ -132,7 +132,7 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Workspace
                 // ifnull maps a NULL variant to 0 on both sides, mirroring variant_id_key in
                 // UpsertPreview. A null variant therefore matches a row written without one, and a
                 // real variant id of 0 cannot be told apart from no variant.
-                command.CommandText = "" +
+                command.CommandText =
                     "select product_id, variant_id, source_checksum_sha256, preview_checksum_sha256, " +
                     "local_relative_path, local_absolute_path, server_file_id, server_revision " +
                     "from cad_preview_generation " +
@@ -190,7 +190,7 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Workspace
                 // mapped to 0. SQLite treats NULLs as distinct in a unique constraint, so a
                 // conflict target on variant_id would let duplicate rows in for previews without a
                 // variant.
-                command.CommandText = "" +
+                command.CommandText =
                     "insert into cad_preview_generation " +
                     "(product_id, variant_id, variant_id_key, source_checksum_sha256, preview_checksum_sha256, local_relative_path, local_absolute_path, server_file_id, server_revision, updated_at, project_code) " +
                     "values (@product_id, @variant_id, @variant_id_key, @source_checksum_sha256, @preview_checksum_sha256, @local_relative_path, @local_absolute_path, @server_file_id, @server_revision, @updated_at, @project_code) " +
@@ -228,11 +228,11 @@ namespace Evdatra.CadPlugin.Core.Infrastructure.Workspace
             using (var connection = Open(databasePath))
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = "" +
+                command.CommandText =
                     "create table if not exists cad_file_mapping (" +
                     "file_id integer primary key, product_id integer not null, variant_id integer null, role text not null, revision integer not null, checksum_sha256 text null, byte_size integer not null, local_relative_path text not null, local_absolute_path text not null, downloaded_at text not null, project_code text null)";
                 command.ExecuteNonQuery();
-                command.CommandText = "" +
+                command.CommandText =
                     "create table if not exists cad_preview_generation (" +
                     "product_id integer not null, variant_id integer null, variant_id_key integer not null, source_checksum_sha256 text not null, preview_checksum_sha256 text not null, local_relative_path text not null, local_absolute_path text not null, server_file_id integer not null default 0, server_revision integer not null default 0, updated_at text not null, project_code text null, unique(product_id, variant_id_key, source_checksum_sha256))";
                 command.ExecuteNonQuery();
