@@ -195,7 +195,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
 
             PluginSettings settings = _service.LoadSettings();
             PluginSettings updated;
-            if (!Evdatra.CadPlugin.Host.SolidWorks.UI.SettingsDialog.TryEdit(settings, out updated))
+            if (!SettingsDialog.TryEdit(settings, out updated))
             {
                 return 0;
             }
@@ -455,8 +455,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
             catch (Exception ex)
             {
                 AddinLogger.Log("TaskPane ShowView failed: " + ex.Message);
-                bool? result = null;
-                return result;
+                return null;
             }
         }
 
@@ -2028,8 +2027,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
                         PendingPluginUpdate pending = service.DownloadAndPrepareAsync(
                             manifest,
                             PluginUpdateService.DefaultUpdatesRoot()).GetAwaiter().GetResult();
-                        string updatePath = PluginUpdateService.DefaultPendingUpdatePath();
-                        _pendingUpdatePath = updatePath;
+                        _pendingUpdatePath = PluginUpdateService.DefaultPendingUpdatePath();
                         _updateReadyToInstall = true;
                         _updateStatus = "Скачано обновление " + pending.Version + ". Установится после закрытия SolidWorks.";
                         AddinLogger.Log("Plugin update downloaded. version=" + pending.Version + " package=" + pending.PackagePath);
@@ -2097,7 +2095,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
         private static string GetCurrentPluginVersion()
         {
             var assembly = typeof(SolidWorksUnifiedAddin).Assembly;
-            string informational = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            string informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
             if (!string.IsNullOrWhiteSpace(informational))
             {
                 return informational;
@@ -2118,15 +2116,15 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
             if (string.IsNullOrWhiteSpace(configured) ||
                 string.Equals(
                     configured,
-                    "/api/releases/evdatra-cad-plugin-solidworks/manifest?channel=stable",
+                    PluginSettings.LegacyApiUpdateManifestPath,
                     StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(
                     configured.TrimEnd('/'),
-                    CombineUrl(settings?.ApiBaseUrl, "/api/releases/evdatra-cad-plugin-solidworks/manifest?channel=stable")
+                    CombineUrl(settings?.ApiBaseUrl, PluginSettings.LegacyApiUpdateManifestPath)
                         .TrimEnd('/'),
                     StringComparison.OrdinalIgnoreCase))
             {
-                return "https://releases.example/releases/evdatra-cad-plugin-solidworks/stable/manifest.json";
+                return PluginSettings.DefaultUpdateManifestUrl;
             }
 
             if (!string.IsNullOrWhiteSpace(configured))
@@ -2140,7 +2138,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
                 return CombineUrl(settings?.ApiBaseUrl, configured);
             }
 
-            return "https://releases.example/releases/evdatra-cad-plugin-solidworks/stable/manifest.json";
+            return PluginSettings.DefaultUpdateManifestUrl;
         }
 
         /// <summary>
@@ -2919,7 +2917,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
         /// </summary>
         private bool TryGetActiveDocumentPath(ModelDoc2 model, out string localPath)
         {
-            localPath = (model as IModelDoc2)?.GetPathName() ?? string.Empty;
+            localPath = model?.GetPathName() ?? string.Empty;
             if (model == null)
             {
                 System.Windows.Forms.MessageBox.Show(
@@ -3033,7 +3031,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
             return new SolidWorksIdentity
             {
                 ProductId = response.ProductId,
-                VariantId = response.VariantId <= 0 ? (int?)null : response.VariantId,
+                VariantId = response.VariantId <= 0 ? null : response.VariantId,
                 LocalUid = response.LocalUid,
                 ConfigurationName = _identityService.GetActiveConfigurationName(model)
             };
@@ -3738,11 +3736,11 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
         {
             // GetComponents(false) returns components at every level, not only the top. Components
             // whose model is not loaded give a null model and are skipped.
-            object[] components = ((IAssemblyDoc)(assemblyModel as AssemblyDoc))?.GetComponents(false) as object[];
+            object[] components = (assemblyModel as AssemblyDoc)?.GetComponents(false) as object[];
             foreach (object componentObject in components ?? new object[0])
             {
                 Component2 component = componentObject as Component2;
-                ModelDoc2 componentModel = ((IComponent2)component)?.GetModelDoc2() as ModelDoc2;
+                ModelDoc2 componentModel = component?.GetModelDoc2() as ModelDoc2;
                 if (componentModel != null && SameSolidWorksDocument(componentModel, targetModel))
                 {
                     return true;
@@ -3764,8 +3762,8 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
                 return false;
             }
 
-            string leftPath = ((IModelDoc2)left).GetPathName();
-            string rightPath = ((IModelDoc2)right).GetPathName();
+            string leftPath = left.GetPathName();
+            string rightPath = right.GetPathName();
             if (!string.IsNullOrWhiteSpace(leftPath) && !string.IsNullOrWhiteSpace(rightPath))
             {
                 return string.Equals(leftPath, rightPath, StringComparison.OrdinalIgnoreCase);
@@ -3960,7 +3958,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Addin
                     return;
                 }
 
-                string path = (active as IModelDoc2)?.GetPathName() ?? string.Empty;
+                string path = active?.GetPathName() ?? string.Empty;
                 SolidWorksIdentity identity = _identityService.Read(active);
                 if (identity?.ProductId.HasValue == true && identity.ProductId.Value > 0)
                 {
