@@ -226,7 +226,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
 
             // The upload runs before the BOM sync. If the upload throws, no BOM sync happens and
             // the final manifest save is not reached.
-            var uploadResult2 = await UploadIfChangedAsync(settings, manifest, manifestPath, path, identity, ct).ConfigureAwait(false);
+            var uploadOutcome = await UploadIfChangedAsync(settings, manifest, manifestPath, path, identity, ct).ConfigureAwait(false);
             var bomResult = await SyncDirectBomIfNeededAsync(settings, manifest, manifestPath, model, identity, ct).ConfigureAwait(false);
             // The final save stamps SyncedAt even when both steps were skipped.
             manifest.SyncedAt = DateTime.UtcNow;
@@ -237,14 +237,14 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 ProductId = identity.ProductId.Value,
                 VariantId = identity.VariantId,
                 ManifestPath = manifestPath,
-                Uploaded = uploadResult2.Uploaded,
-                UploadSkipped = uploadResult2.Skipped,
-                Revision = uploadResult2.Revision,
-                FileId = uploadResult2.FileId,
+                Uploaded = uploadOutcome.Uploaded,
+                UploadSkipped = uploadOutcome.Skipped,
+                Revision = uploadOutcome.Revision,
+                FileId = uploadOutcome.FileId,
                 BomSynced = bomResult.Synced,
                 BomSkipped = bomResult.Skipped,
                 BomHash = bomResult.BomHash,
-                Message = BuildResultMessage(uploadResult2, bomResult)
+                Message = BuildResultMessage(uploadOutcome, bomResult)
             };
         }
 
@@ -288,7 +288,7 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
             // server.
             if (latest != null && SameVariant(latest.VariantId, identity.VariantId) && string.Equals(latest.ChecksumSha256, checksum, StringComparison.OrdinalIgnoreCase))
             {
-                UpsertManifestFile(manifest, settings, ToFileInfo(latest), path, checksum);
+                UpsertManifestFile(manifest, settings, latest, path, checksum);
                 // Persisted now so the record survives even if the later BOM sync throws before
                 // the caller's final save.
                 _manifestStore.SaveAtomic(manifestPath, manifest);
@@ -898,11 +898,6 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.Domain
                 ["lastWriteTimeUtc"] = info.LastWriteTimeUtc,
                 ["length"] = info.Length
             };
-        }
-
-        private static CadFileInfo ToFileInfo(CadFileInfo file)
-        {
-            return file;
         }
 
         private static CadFileInfo ToFileInfo(CadUploadResponse upload, string localPath)

@@ -464,13 +464,13 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.UI
             var image = new Bitmap(PreviewSize, PreviewSize);
             using (Graphics graphics = Graphics.FromImage(image))
             using (var border = new Pen(Color.FromArgb(160, 174, 190)))
-            using (var text = new SolidBrush(Color.FromArgb(88, 112, 135)))
+            using (var textBrush = new SolidBrush(Color.FromArgb(88, 112, 135)))
             using (var font = new Font("Segoe UI", 14, FontStyle.Bold))
             using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             {
                 graphics.Clear(Color.FromArgb(238, 242, 246));
                 graphics.DrawRectangle(border, 0, 0, PreviewSize - 1, PreviewSize - 1);
-                graphics.DrawString("3D", font, text, new RectangleF(0, 0, PreviewSize, PreviewSize), format);
+                graphics.DrawString("3D", font, textBrush, new RectangleF(0, 0, PreviewSize, PreviewSize), format);
             }
 
             return image;

@@ -383,14 +383,14 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.UI
             using (Graphics graphics = Graphics.FromImage(image))
             using (SolidBrush background = new SolidBrush(Color.FromArgb(238, 242, 246)))
             using (Pen border = new Pen(Color.FromArgb(160, 174, 190)))
-            using (SolidBrush dot = new SolidBrush(Color.FromArgb(88, 112, 135)))
+            using (SolidBrush textBrush = new SolidBrush(Color.FromArgb(88, 112, 135)))
             using (Font font = new Font("Segoe UI", 16, FontStyle.Bold))
             {
                 graphics.Clear(Color.Transparent);
                 // Drawn to 71 so the one-pixel border stays inside the 72-pixel bitmap.
                 graphics.FillRectangle(background, 0, 0, 71, 71);
                 graphics.DrawRectangle(border, 0, 0, 71, 71);
-                graphics.DrawString("3D", font, dot, 18, 22);
+                graphics.DrawString("3D", font, textBrush, 18, 22);
             }
 
             return image;
@@ -497,10 +497,10 @@ namespace Evdatra.CadPlugin.Host.SolidWorks.UI
         {
             string text = (value ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(text)
-                || string.Equals(text, "/api/releases/evdatra-cad-plugin-solidworks/manifest?channel=stable", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(text, PluginSettings.LegacyApiUpdateManifestPath, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(text, "https://legacy-api.example/api/releases/evdatra-cad-plugin-solidworks/manifest?channel=stable", StringComparison.OrdinalIgnoreCase))
             {
-                return "https://releases.example/releases/evdatra-cad-plugin-solidworks/stable/manifest.json";
+                return PluginSettings.DefaultUpdateManifestUrl;
             }
             return text;
         }
