@@ -3,10 +3,15 @@ using System.IO;
 using System.Net;
 using Evdatra.CadPlugin.Core.Contracts;
 using Evdatra.CadPlugin.Core.Infrastructure.Auth;
+using Evdatra.CadPlugin.Tests.Support;
 using Xunit;
 
 namespace Evdatra.CadPlugin.Tests.Auth
 {
+    // Mono makes the user's ProtectedData key on its first use, and first uses on several threads
+    // at once each make their own, so data saved under one fails to load. In the server's
+    // collection this test never runs beside the other tests that save sessions.
+    [Collection(EvdatraServerCollection.Name)]
     public class AuthSessionStoreTests
     {
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 
 namespace Evdatra.CadPlugin.Tests.Support
 {
@@ -23,11 +22,6 @@ namespace Evdatra.CadPlugin.Tests.Support
                     throw new InvalidOperationException(folder + " is not in " + temp + ": run the tests with dotnet test, whose run settings set HOME and XDG_*.");
                 }
             }
-
-            // Mono makes the user's ProtectedData key on its first use, and first uses on several
-            // threads at once each make their own, so data saved under one fails to load. One use
-            // here, before the tests run in parallel, leaves a single key.
-            ProtectedData.Protect(new byte[1], null, DataProtectionScope.CurrentUser);
         }
 
         /// <summary>
